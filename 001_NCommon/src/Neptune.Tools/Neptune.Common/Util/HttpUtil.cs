@@ -242,7 +242,7 @@ namespace Neptune.Common
             {
                 var error = string.Format("http {0} {1} failed, time:{2}ms, error:{3}", request.Method, request.RequestUri, stopwatch.ElapsedMilliseconds, exception);
                 dimensions.Add("Error", error);
-                LogManager.MetricLogger.Metric("Outbound.Http", stopwatch.ElapsedMilliseconds, "ms", OperationStatus.Error, dimensions);
+                LogManager.MetricLogger.Metric("Outbound.Http", stopwatch.ElapsedMilliseconds, "ms", OperationStatus.Failed, dimensions);
                 throw;
             }
         }
@@ -252,7 +252,7 @@ namespace Neptune.Common
             System.Threading.CancellationTokenSource cts = null;
             if (timeoutInSec.HasValue)
             {
-                cts = new System.Threading.CancellationTokenSource();
+                cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(timeoutInSec.Value));
             }
 
             Task<HttpResponseMessage> t = null;
