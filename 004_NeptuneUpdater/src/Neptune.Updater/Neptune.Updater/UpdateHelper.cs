@@ -41,11 +41,11 @@ namespace Neptune.Updater
                 }
 
                 await UpdateHelper2.UpdateAsync(plugin);
-                return await TaskEx.FromResult(true);
+                return await Task.FromResult(true);
             }
             else
             {
-                return await TaskEx.FromResult(false);
+                return await Task.FromResult(false);
             }
         }
 

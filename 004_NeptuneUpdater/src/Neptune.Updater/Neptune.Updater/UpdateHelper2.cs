@@ -21,7 +21,7 @@ namespace Neptune.Updater
             try
             {
                 var token = "token " + ConfigurationManager.AppSettings["readSecret"];
-                using (var response = await HttpUtil.GetRawAsync(pluginInfo.LatestVersion.Feed, authority: token))
+                using (var response = await HttpUtil.GetRawAsync(pluginInfo.LatestVersion.Feed, authToken: token))
                 {
                     using (var fileStream = new FileStream(tempFile, FileMode.Create))
                     {

@@ -1,0 +1,8 @@
+namespace Neptune.Updater
+{
+    public enum PluginState
+    {
+        NotInstalled,
+        Installed
+    }
+}

@@ -1,0 +1,9 @@
+namespace Neptune.Updater
+{
+    public enum UpdateStatus
+    {
+        Success,
+        NoUpdate,
+        Failed
+    }
+}
