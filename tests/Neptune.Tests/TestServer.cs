@@ -44,9 +44,13 @@ namespace Neptune.Tests
 
         public static void Reply(HttpListenerContext context, string body, int status = 200)
         {
+            Reply(context, Encoding.UTF8.GetBytes(body), status);
+        }
+
+        public static void Reply(HttpListenerContext context, byte[] body, int status = 200)
+        {
             context.Response.StatusCode = status;
-            var bytes = Encoding.UTF8.GetBytes(body);
-            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+            context.Response.OutputStream.Write(body, 0, body.Length);
         }
 
         public static string ReadBody(HttpListenerContext context)
