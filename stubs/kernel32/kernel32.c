@@ -9,7 +9,7 @@
 #include <string.h>
 #include <strings.h>
 
-/* Trims the line in place; sets *name to the section name (header) or the key (key=value line), *value to the value. */
+/* Trims the line in place; returns 1 for a [section] header, 2 for a key=value line (setting *name and *value), else 0. */
 static int parse(char *line, char **name, char **value)
 {
     char *end, *eq;
