@@ -1,7 +1,7 @@
 // Stand-in for NAppUpdate.Framework's UpdateManager (the package is not served by NuGet).
 // The feed is XML: <Feed><File path="relative to the application folder" url="download, relative to the feed" version="1.2.0.0" /></Feed>.
 // A file is an update when its local copy is missing or has a lower file version (one without a file version is kept); updates are applied in place,
-// a file that is already there (the running program too) being renamed aside to *.old first, as Windows allows.
+// a file that is already there (the running program too) being renamed aside to *.NAppUpdate.old first, as Windows allows.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -15,6 +15,7 @@ namespace NAppUpdate.Framework
 {
     public class UpdateManager
     {
+        private const string SetAsideSuffix = ".NAppUpdate.old";
         private readonly string _appFolder = AppDomain.CurrentDomain.BaseDirectory;
         private readonly string _tempFolder = Path.Combine(Path.GetTempPath(), "NAppUpdate");
         private List<XElement> _updates = new List<XElement>();
@@ -51,7 +52,7 @@ namespace NAppUpdate.Framework
             {
                 var target = Path.Combine(_appFolder, prepared.Substring(_tempFolder.Length + 1));
                 if (File.Exists(target))
-                    File.Move(target, target + ".old");
+                    File.Move(target, target + SetAsideSuffix);
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
                 File.Move(prepared, target);
             }
@@ -62,7 +63,7 @@ namespace NAppUpdate.Framework
         {
             if (Directory.Exists(_tempFolder))
                 Directory.Delete(_tempFolder, true);
-            foreach (var old in Directory.GetFiles(_appFolder, "*.old", SearchOption.AllDirectories))
+            foreach (var old in Directory.GetFiles(_appFolder, "*" + SetAsideSuffix, SearchOption.AllDirectories))
                 File.Delete(old);
         }
 
