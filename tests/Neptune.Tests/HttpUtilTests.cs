@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
@@ -35,9 +36,27 @@ namespace Neptune.Tests
             using (var server = new TestServer(c => TestServer.Reply(c, c.Request.ContentType + " " + TestServer.ReadBody(c))))
             {
                 Assert.Equal("application/json; charset=utf-8 {\"Name\":\"n\"}", await HttpUtil.PostAsync(server.Url, new { Name = "n" }));
-                Assert.Equal("application/x-www-form-urlencoded; charset=utf-8 a=1&b=%26",
-                    HttpUtil.Post(server.Url, new { a = 1, b = "&" }, requestContentType: RequestContentType.Form));
+                Assert.Equal("application/x-www-form-urlencoded; charset=utf-8 a=1&b=%26&c=",
+                    HttpUtil.Post(server.Url, new { a = 1, b = "&", c = (string)null }, requestContentType: RequestContentType.Form));
             }
+        }
+
+        [Fact]
+        public void PostFileSendsFormDataFieldsAndFiles()
+        {
+            var file = Path.GetTempFileName();
+            File.WriteAllText(file, "scan result");
+            using (var server = new TestServer(c => TestServer.Reply(c, TestServer.ReadBody(c))))
+            {
+                var body = HttpUtil.Post(server.Url, new { a = "1", b = (string)null }, new[] { file }, RequestContentType.File);
+                Assert.Contains("Content-Disposition: form-data; name=a\r\n\r\n1\r\n", body);
+                Assert.Contains("Content-Disposition: form-data; name=b\r\n\r\n\r\n", body);
+                Assert.Contains("Content-Disposition: form-data; name=file; filename=" + Path.GetFileName(file) + "\r\n\r\nscan result", body);
+
+                body = HttpUtil.Post(server.Url, files: new[] { file }, requestContentType: RequestContentType.File);
+                Assert.Contains("filename=" + Path.GetFileName(file) + "\r\n\r\nscan result", body);
+            }
+            File.Delete(file);
         }
 
         [Fact]
@@ -47,6 +66,7 @@ namespace Neptune.Tests
             {
                 var ex = await Assert.ThrowsAsync<HttpRequestException>(() => HttpUtil.GetAsync(server.Url));
                 Assert.Equal("plugin not found", ex.Message);
+                Assert.Contains(LogTests.Logged(), l => l.StartsWith("MetricLogger [Outbound.Http][Failed]") && l.Contains("plugin+not+found"));
             }
         }
 

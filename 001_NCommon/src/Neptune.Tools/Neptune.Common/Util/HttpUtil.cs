@@ -133,7 +133,7 @@ namespace Neptune.Common
         {
             var request = new HttpRequestMessage(method, url);
 
-            if (data != null)
+            if (data != null || (files != null && method == HttpMethod.Post && requestContentType == RequestContentType.File))
             {
                 if (method == HttpMethod.Get || method == HttpMethod.Delete || requestContentType == RequestContentType.Url)
                 {
@@ -154,12 +154,12 @@ namespace Neptune.Common
                     var multiContent = new MultipartFormDataContent();
 
                     // Add post data
-                    var formData = DataToCollection(data);
+                    var formData = data != null ? DataToCollection(data) : new NameValueCollection();
                     foreach (string key in formData.AllKeys)
                     {
                         var content = new ByteArrayContent(System.Text.Encoding.UTF8.GetBytes(formData[key]));
 
-                        content.Headers.ContentDisposition = new ContentDispositionHeaderValue("attachment")
+                        content.Headers.ContentDisposition = new ContentDispositionHeaderValue("form-data")
                         {
                             Name = key
                         };
@@ -174,8 +174,9 @@ namespace Neptune.Common
                         {
                             var fileContent = new ByteArrayContent(File.ReadAllBytes(file));
 
-                            fileContent.Headers.ContentDisposition = new ContentDispositionHeaderValue("attachment")
+                            fileContent.Headers.ContentDisposition = new ContentDispositionHeaderValue("form-data")
                             {
+                                Name = "file",
                                 FileName = Path.GetFileName(file)
                             };
 
@@ -204,7 +205,7 @@ namespace Neptune.Common
 
             foreach (var property in data.GetType().GetProperties())
             {
-                postData += string.Format("&{0}={1}", System.Uri.EscapeDataString(property.Name), System.Uri.EscapeDataString(property.GetValue(data, new object[0]).ToString()));
+                postData += string.Format("&{0}={1}", System.Uri.EscapeDataString(property.Name), System.Uri.EscapeDataString(Convert.ToString(property.GetValue(data, new object[0]))));
             }
 
             return postData.TrimStart('&');
@@ -216,13 +217,13 @@ namespace Neptune.Common
 
             foreach (var property in data.GetType().GetProperties())
             {
-                collection.Add(property.Name, property.GetValue(data, new object[0]).ToString());
+                collection.Add(property.Name, Convert.ToString(property.GetValue(data, new object[0])));
             }
 
             return collection;
         }
 
-        private static Task<T> MeasureFunction<T>(HttpRequestMessage request, Func<Task<T>> func)
+        private static async Task<T> MeasureFunction<T>(HttpRequestMessage request, Func<Task<T>> func)
         {
             var stopwatch = System.Diagnostics.Stopwatch.StartNew();
             var dimensions = new NameValueCollection
@@ -234,7 +235,7 @@ namespace Neptune.Common
 
             try
             {
-                var result = func();
+                var result = await func();
                 LogManager.MetricLogger.Metric("Outbound.Http", stopwatch.ElapsedMilliseconds, "ms", OperationStatus.Success, dimensions);
                 return result;
             }
