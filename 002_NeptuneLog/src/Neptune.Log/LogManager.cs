@@ -184,6 +184,11 @@ namespace Neptune.Log
                 }
             }
 
+            if (parentNode == null)
+            {
+                return null;
+            }
+
             var extraConfig = logConfigXml.CreateElement("log4net");
             extraConfig.InnerXml = parentNode.InnerXml;
             return extraConfig;
