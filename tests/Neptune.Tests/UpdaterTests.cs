@@ -127,6 +127,8 @@ namespace Neptune.Tests
             Directory.CreateDirectory(plugin.LocalCodePath);
             File.WriteAllText(Path.Combine(plugin.LocalCodePath, "manifest.json"), Manifest("Core", "1.0"));
             File.WriteAllText(Path.Combine(plugin.LocalCodePath, "old.dll"), "v1");
+            Directory.CreateDirectory(Path.Combine(plugin.LocalCodePath, "lib"));
+            File.WriteAllText(Path.Combine(plugin.LocalCodePath, "lib", "a.dll"), "v1");
             plugin.State = PluginState.Installed;
             plugin.Manifest = ManifestInfo.Parse(Manifest("Core", "1.0"));
 
@@ -136,16 +138,18 @@ namespace Neptune.Tests
             Assert.Equal(Manifest("Core", "1.1"), File.ReadAllText(Path.Combine(plugin.LocalCodePath, "manifest.json")));
             var backup = Directory.GetFiles(_root, "*", SearchOption.AllDirectories).Single(f => f.EndsWith("Core_1.0.zip"));
             using (var zip = ZipFile.OpenRead(backup))
-                Assert.Equal(new[] { "manifest.json", "old.dll" }, zip.Entries.Select(e => e.Name).OrderBy(n => n));
+                Assert.Equal(new[] { "lib/a.dll", "manifest.json", "old.dll" }, zip.Entries.Where(e => e.Name != "").Select(e => e.FullName).OrderBy(n => n));
         }
 
         [Fact]
         public async Task BadPackageOrUnreachableFeedIsRefused()
         {
             var plugin = Plugin("Evil", "1.0", Zip("manifest.json", Manifest("Evil", "1.0"), "../evil.txt", "x"));
+            Directory.CreateDirectory(plugin.LocalCodePath);
+            File.WriteAllText(Path.Combine(plugin.LocalCodePath, "old.dll"), "v0");
             var ex = await Assert.ThrowsAsync<Exception>(() => UpdateHelper2.UpdateAsync(plugin));
             Assert.StartsWith("未知错误", ex.Message);
-            Assert.Empty(FilesUnderRoot());
+            Assert.Equal(new[] { Path.Combine("Evil", "old.dll") }, FilesUnderRoot());
 
             plugin.LatestVersion.Feed = "http://127.0.0.1:1/Evil.zip";
             ex = await Assert.ThrowsAsync<Exception>(() => UpdateHelper2.UpdateAsync(plugin));

@@ -35,21 +35,22 @@ namespace Neptune.Updater
                     CreateDirectoryIfNotExist(backupDirectory);
                     using (var zip = new ZipFile())
                     {
-                        zip.AddFiles(Directory.GetFiles(pluginInfo.LocalCodePath));
+                        zip.AddDirectory(pluginInfo.LocalCodePath);
                         zip.Save(string.Format("{0}\\{1}_{2}.zip", backupDirectory, pluginInfo.Manifest.Name, pluginInfo.Manifest.Version));
                     }
                 }
 
-                if (Directory.Exists(pluginInfo.LocalCodePath))
-                {
-                    WritePermissionCheck(pluginInfo.LocalCodePath);
-                    DeleteDirectoryIfExist(pluginInfo.LocalCodePath);
-                }
-
-                CreateDirectoryIfNotExist(pluginInfo.LocalCodePath);
                 using (ZipFile zip = new ZipFile(tempFile))
                 {
                     EnsureEntriesWithin(zip, pluginInfo.LocalCodePath);
+
+                    if (Directory.Exists(pluginInfo.LocalCodePath))
+                    {
+                        WritePermissionCheck(pluginInfo.LocalCodePath);
+                        DeleteDirectoryIfExist(pluginInfo.LocalCodePath);
+                    }
+
+                    CreateDirectoryIfNotExist(pluginInfo.LocalCodePath);
                     zip.ExtractAll(pluginInfo.LocalCodePath);
                 }
             }
