@@ -183,8 +183,7 @@ namespace Neptune.Log
                     parentNode.AppendChild(m);
                 }
             }
-
-            if (parentNode == null)
+            else
             {
                 return null;
             }
