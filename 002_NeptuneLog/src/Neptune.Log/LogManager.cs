@@ -116,9 +116,9 @@ namespace Neptune.Log
         {
             if (_loggerDict.ContainsKey(logName) == false)
             {
-                var log4netILo = log4net.LogManager.GetLogger(RepositoryName, logName);
-                log4netILo.Debug("Logger initialized");
-                _loggerDict[logName] = new Log4netWrapper(log4netILo);
+                var log4netLogger = log4net.LogManager.GetLogger(RepositoryName, logName);
+                log4netLogger.Debug("Logger initialized");
+                _loggerDict[logName] = new Log4netWrapper(log4netLogger);
             }
             return _loggerDict[logName];
         }
@@ -126,9 +126,9 @@ namespace Neptune.Log
         {
             if (_metricsDict.ContainsKey(logName) == false)
             {
-                var log4netILo = log4net.LogManager.GetLogger(RepositoryName, logName);
-                log4netILo.Debug("Logger initialized");
-                _metricsDict[logName] = new Log4netMetic(log4netILo);
+                var log4netLogger = log4net.LogManager.GetLogger(RepositoryName, logName);
+                log4netLogger.Debug("Logger initialized");
+                _metricsDict[logName] = new Log4netMetic(log4netLogger);
             }
             return _metricsDict[logName];
         }
