@@ -112,7 +112,7 @@ namespace Neptune.Tests
         {
             var plugin = Plugin("Scanner", "2.0", Zip("manifest.json", Manifest("Scanner", "2.0"), "lib/scan.dll", "v2"));
 
-            await UpdateHelper2.UpdateAsync(plugin);
+            await UpdateHelper.UpdateAsync(plugin);
 
             Assert.Equal("v2", File.ReadAllText(Path.Combine(plugin.LocalCodePath, "lib", "scan.dll")));
             Assert.Equal("2.0", ManifestInfo.Parse(File.ReadAllText(Path.Combine(plugin.LocalCodePath, "manifest.json"))).Version);
@@ -132,7 +132,7 @@ namespace Neptune.Tests
             plugin.State = PluginState.Installed;
             plugin.Manifest = ManifestInfo.Parse(Manifest("Core", "1.0"));
 
-            await UpdateHelper2.UpdateAsync(plugin);
+            await UpdateHelper.UpdateAsync(plugin);
 
             Assert.False(File.Exists(Path.Combine(plugin.LocalCodePath, "old.dll")));
             Assert.Equal(Manifest("Core", "1.1"), File.ReadAllText(Path.Combine(plugin.LocalCodePath, "manifest.json")));
@@ -147,12 +147,12 @@ namespace Neptune.Tests
             var plugin = Plugin("Evil", "1.0", Zip("manifest.json", Manifest("Evil", "1.0"), "../evil.txt", "x"));
             Directory.CreateDirectory(plugin.LocalCodePath);
             File.WriteAllText(Path.Combine(plugin.LocalCodePath, "old.dll"), "v0");
-            var ex = await Assert.ThrowsAsync<Exception>(() => UpdateHelper2.UpdateAsync(plugin));
+            var ex = await Assert.ThrowsAsync<Exception>(() => UpdateHelper.UpdateAsync(plugin));
             Assert.StartsWith("未知错误", ex.Message);
             Assert.Equal(new[] { Path.Combine("Evil", "old.dll") }, FilesUnderRoot());
 
             plugin.LatestVersion.Feed = "http://127.0.0.1:1/Evil.zip";
-            ex = await Assert.ThrowsAsync<Exception>(() => UpdateHelper2.UpdateAsync(plugin));
+            ex = await Assert.ThrowsAsync<Exception>(() => UpdateHelper.UpdateAsync(plugin));
             Assert.Equal("网络访问故障", ex.Message);
         }
 

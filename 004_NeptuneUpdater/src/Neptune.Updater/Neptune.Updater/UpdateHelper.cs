@@ -8,7 +8,7 @@ using Neptune.Log;
 
 namespace Neptune.Updater
 {
-    public class UpdateHelper
+    public partial class UpdateHelper
     {
         public static void DeletePlugin(string pluginPath)
         {
@@ -37,10 +37,10 @@ namespace Neptune.Updater
             {
                 foreach (var dep in plugin.Dependencies)
                 {
-                    await UpdateHelper2.UpdateAsync(dep);
+                    await UpdateAsync(dep);
                 }
 
-                await UpdateHelper2.UpdateAsync(plugin);
+                await UpdateAsync(plugin);
                 return await Task.FromResult(true);
             }
             else

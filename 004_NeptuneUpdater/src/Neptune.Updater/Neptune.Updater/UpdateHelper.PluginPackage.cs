@@ -9,7 +9,7 @@ using Neptune.Update.Common;
 
 namespace Neptune.Updater
 {
-    class UpdateHelper2
+    partial class UpdateHelper
     {
         public static async Task UpdateAsync(LocalPluginInfo pluginInfo)
         {
