@@ -2,7 +2,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.IO;
 
-using System.Text;
 using System.Security.Cryptography;
 using System;
 

@@ -3,7 +3,6 @@ using System.Configuration;
 using System.Reflection;
 using System.Windows;
 using Neptune.Log;
-using Neptune.Updater;
 
 namespace Neptune.Updater
 {
@@ -33,7 +32,7 @@ namespace Neptune.Updater
                 if (status == UpdateStatus.Failed)
                 {
                     Application.Current.Shutdown();
-                };
+                }
             }
 
             _vm = new PluginMgmtViewModel();

@@ -41,11 +41,11 @@ namespace Neptune.Updater
                 }
 
                 await UpdateAsync(plugin);
-                return await Task.FromResult(true);
+                return true;
             }
             else
             {
-                return await Task.FromResult(false);
+                return false;
             }
         }
 
@@ -59,7 +59,7 @@ namespace Neptune.Updater
                     if (UpdateManager.Instance.UpdatesAvailable > 0)
                     {
                         MessageBox.Show("发现新版本,开始自动更新");
-                        await System.Threading.Tasks.Task.Factory.FromAsync(
+                        await Task.Factory.FromAsync(
                             UpdateManager.Instance.BeginPrepareUpdates,
                             UpdateManager.Instance.EndPrepareUpdates, null);
 

@@ -33,16 +33,14 @@ namespace Neptune.Common
             return MeasureFunction(request, async () =>
             {
                 var httpResponseMessage = await SendRequestAsync(request, timeoutInSec);
-                var strContent = await ReadResponseString(httpResponseMessage);
-                return strContent;
+                return await ReadResponseString(httpResponseMessage);
             });
         }
         public static async Task<T> SendAsync<T>(HttpMethod method, string url, object data = null, string[] files = null,
             RequestContentType requestContentType = RequestContentType.Json, string authToken = null, int? timeoutInSec = null, Func<HttpRequestMessage, HttpRequestMessage> setupRequest = null) where T : class
         {
             var strContent = await SendAsync(method, url, data, files, requestContentType, authToken, timeoutInSec, setupRequest);
-            var item = JsonDeserialize<T>(strContent);
-            return item;
+            return JsonDeserialize<T>(strContent);
         }
         public static Task<byte[]> SendAndGetBytesAsync(HttpMethod method, string url, object data = null, string[] files = null,
             RequestContentType requestContentType = RequestContentType.Json, string authToken = null, int? timeoutInSec = null, Func<HttpRequestMessage, HttpRequestMessage> setupRequest = null)
@@ -52,8 +50,7 @@ namespace Neptune.Common
             return MeasureFunction(request, async () =>
             {
                 var httpResponseMessage = await SendRequestAsync(request, timeoutInSec);
-                var bytes = await ReadResponseBytes(httpResponseMessage);
-                return bytes;
+                return await ReadResponseBytes(httpResponseMessage);
             });
         }
 
@@ -267,15 +264,13 @@ namespace Neptune.Common
         private static async Task<string> ReadResponseString(HttpResponseMessage response)
         {
             await EnsureSuccessStatusCode(response);
-            var body = await response.Content.ReadAsStringAsync();
-            return body;
+            return await response.Content.ReadAsStringAsync();
         }
 
         private static async Task<byte[]> ReadResponseBytes(HttpResponseMessage response)
         {
             await EnsureSuccessStatusCode(response);
-            var bytes = await response.Content.ReadAsByteArrayAsync();
-            return bytes;
+            return await response.Content.ReadAsByteArrayAsync();
         }
 
         private static async Task EnsureSuccessStatusCode(HttpResponseMessage response)
